@@ -32,8 +32,8 @@ namespace RealisticSmokeRework;
 public class Plugin : BaseUnityPlugin
 {
     /// <summary>
-    /// Serves as both the BepInEx plugin id and the Harmony instance id, so UnpatchSelf removes
-    /// only the patches made under this id.
+    /// Serves as both the BepInEx plugin id and the Harmony instance id, so UnpatchAll(PluginGuid)
+    /// removes only the patches made under this id.
     /// </summary>
     public const string PluginGuid = "DallaNo.RealisticSmokeRework";
     public const string PluginName = "Orrin's Realistic Smoke Rework";
@@ -72,7 +72,7 @@ public class Plugin : BaseUnityPlugin
     /// Removes every patch made under this plugin's Harmony id when the plugin object is destroyed.
     /// The null check covers destruction before Awake set the instance.
     /// </summary>
-    private void OnDestroy() => _harmony?.UnpatchSelf();
+    private void OnDestroy() => _harmony?.UnpatchAll(PluginGuid);
 }
 
 /// <summary>
