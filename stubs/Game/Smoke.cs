@@ -56,7 +56,7 @@ public class Smoke : MonoBehaviour
     public float GetParticleValues() =>
         Mathf.Clamp01(m_ttl - m_time) * (m_fadeLeft >= 0f ? Mathf.Clamp01(m_fadeLeft) : 1f);
 
-    // Moves by step unless that takes the puff into a collider it was not already in.
+    // Moves by step unless that takes the puff into a collider, or deeper into one.
     private void Move(Vector3 step)
     {
         Vector3 from = transform.position, to = from + step;
@@ -65,7 +65,7 @@ public class Smoke : MonoBehaviour
         {
             if (c == m_collider || (s_solidMask & (1 << c.gameObject.layer)) == 0 || !c.gameObject.activeInHierarchy) continue;
             if (m_collider != null && Physics.GetIgnoreCollision(m_collider, c)) continue;
-            if (c.Overlaps(to, radius) && !c.Overlaps(from, radius)) return;
+            if (c.Overlaps(to, radius) && c.Distance(to) < c.Distance(from)) return;
         }
         transform.position = to;
     }

@@ -39,7 +39,9 @@ namespace UnityEngine
         internal override void Added() => s_all.Add(this);
         internal override void Removed() => s_all.Remove(this);
 
-        internal abstract bool Overlaps(Vector3 centre, float radius);
+        // How far the point is from the collider, 0 inside it.
+        internal abstract float Distance(Vector3 point);
+        internal bool Overlaps(Vector3 centre, float radius) => Distance(centre) < radius;
         internal abstract bool Raycast(Vector3 origin, Vector3 dir, out float distance);
     }
 
@@ -48,13 +50,13 @@ namespace UnityEngine
     {
         public Vector3 size = Vector3.one;
 
-        internal override bool Overlaps(Vector3 centre, float radius)
+        internal override float Distance(Vector3 point)
         {
-            Vector3 d = centre - transform.position;
+            Vector3 d = point - transform.position;
             float dx = Math.Max(0f, Math.Abs(d.x) - size.x / 2f);
             float dy = Math.Max(0f, Math.Abs(d.y) - size.y / 2f);
             float dz = Math.Max(0f, Math.Abs(d.z) - size.z / 2f);
-            return dx * dx + dy * dy + dz * dz < radius * radius;
+            return Mathf.Sqrt(dx * dx + dy * dy + dz * dz);
         }
 
         internal override bool Raycast(Vector3 origin, Vector3 dir, out float distance)
@@ -85,8 +87,7 @@ namespace UnityEngine
     {
         public float radius = 0.5f;
 
-        internal override bool Overlaps(Vector3 centre, float r) =>
-            (centre - transform.position).sqrMagnitude < (radius + r) * (radius + r);
+        internal override float Distance(Vector3 point) => Math.Max(0f, (point - transform.position).magnitude - radius);
 
         internal override bool Raycast(Vector3 origin, Vector3 dir, out float distance)
         {
