@@ -8,6 +8,7 @@ using UnityEngine;
 public class Smoke : MonoBehaviour
 {
     private static readonly List<Smoke> s_smoke = new List<Smoke>();
+    private const float FadeTime = 0.1f;
     private static readonly int s_solidMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
 
     public Vector3 m_vel = Vector3.up;
@@ -32,7 +33,7 @@ public class Smoke : MonoBehaviour
         s_smoke.Add(this);
         if (GetTotalSmoke() <= 100) return;
         Smoke oldest = s_smoke.Find(s => s.m_fadeLeft < 0f);
-        if (oldest != null) oldest.m_fadeLeft = 1f;
+        if (oldest != null) oldest.m_fadeLeft = FadeTime;
     }
 
     private void Update() => CustomUpdate(Time.deltaTime);
@@ -54,7 +55,7 @@ public class Smoke : MonoBehaviour
 
     // The share of the puff still visible, for the renderer.
     public float GetParticleValues() =>
-        Mathf.Clamp01(m_ttl - m_time) * (m_fadeLeft >= 0f ? Mathf.Clamp01(m_fadeLeft) : 1f);
+        Mathf.Clamp01(m_ttl - m_time) * (m_fadeLeft >= 0f ? m_fadeLeft / FadeTime : 1f);
 
     // Moves by step unless that takes the puff into a collider, or deeper into one.
     private void Move(Vector3 step)
