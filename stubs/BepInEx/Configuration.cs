@@ -143,12 +143,10 @@ namespace BepInEx.Configuration
         {
             Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase

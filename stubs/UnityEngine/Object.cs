@@ -65,8 +65,6 @@ namespace UnityEngine
             s_all.Add(this);
         }
 
-        public bool activeSelf => m_activeSelf;
-
         public bool activeInHierarchy =>
             !m_destroyed && m_activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
