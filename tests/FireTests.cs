@@ -80,6 +80,20 @@ public class FireTests
         Assert.Equal(HalfFuelFlame, world.FlameFactor, 2);
     }
 
+    [Theory]
+    [InlineData("piece_jackoturnip(Clone)", null)]
+    [InlineData("fire_pit(Clone)", "[4 Flames wind and rain]\nEnhanced wind blowout = Off\n")]
+    public void SealedLanternsAndBlowoutOffAreNeverBlownOut(string name, string settings)
+    {
+        using var game = new Game(settings);
+        World world = game.World;
+        world.Fire.name = name;
+        world.Wind(0.9f);
+        world.Run(10);
+        Assert.False(world.FlameHidden);
+        Assert.False(world.Wet);
+    }
+
     [Fact]
     public void RoofShieldsTheFireFromWindAndRain()
     {
