@@ -16,12 +16,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     // The plug-in is not loaded while the plug-in with this GUID is.

@@ -27,8 +27,8 @@ namespace BepInEx.Configuration
                 string line = raw.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
-                else if (line.IndexOf('=') > 0)
-                    m_read[section + "\n" + line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (line.IndexOf('=') is int split && split > 0)
+                    m_read[section + "\n" + line.Substring(0, split).Trim()] = line.Substring(split + 1).Trim();
             }
         }
 
@@ -108,11 +108,8 @@ namespace BepInEx.Configuration
             : base(section, key, description)
         {
             m_file = file;
-            DefaultValue = defaultValue;
             m_value = Clamp(defaultValue);
         }
-
-        public T DefaultValue { get; }
 
         public T Value
         {

@@ -64,7 +64,7 @@ public class Smoke : MonoBehaviour
         float radius = m_collider != null ? m_collider.radius : 0f;
         foreach (Collider c in Collider.s_all)
         {
-            if (c == m_collider || (s_solidMask & (1 << c.gameObject.layer)) == 0 || !c.gameObject.activeInHierarchy) continue;
+            if (c == m_collider || !Physics.Live(c, s_solidMask)) continue;
             if (m_collider != null && Physics.GetIgnoreCollision(m_collider, c)) continue;
             if (c.Overlaps(to, radius) && c.Distance(to) < c.Distance(from)) return;
         }

@@ -103,7 +103,8 @@ namespace UnityEngine
     {
         private static readonly HashSet<(int, int)> s_ignored = new HashSet<(int, int)>();
 
-        private static bool Live(Collider c, int layerMask) =>
+        // The collider is on a layer of the mask and its object is active.
+        internal static bool Live(Collider c, int layerMask) =>
             (layerMask & (1 << c.gameObject.layer)) != 0 && c.gameObject.activeInHierarchy;
 
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance,
@@ -111,7 +112,7 @@ namespace UnityEngine
         {
             Vector3 dir = direction.normalized;
             int count = 0;
-            foreach (Collider c in s_all())
+            foreach (Collider c in Collider.s_all)
             {
                 if (count == results.Length) break;
                 if (Live(c, layerMask) && c.Raycast(origin, dir, out float d) && d <= maxDistance)
@@ -123,7 +124,7 @@ namespace UnityEngine
         public static bool CheckSphere(Vector3 position, float radius, int layerMask,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            foreach (Collider c in s_all())
+            foreach (Collider c in Collider.s_all)
                 if (Live(c, layerMask) && c.Overlaps(position, radius)) return true;
             return false;
         }
@@ -132,7 +133,7 @@ namespace UnityEngine
             QueryTriggerInteraction queryTriggerInteraction)
         {
             int count = 0;
-            foreach (Collider c in s_all())
+            foreach (Collider c in Collider.s_all)
                 if (count < results.Length && Live(c, layerMask) && c.Overlaps(position, radius)) results[count++] = c;
             return count;
         }
@@ -151,7 +152,5 @@ namespace UnityEngine
             int x = a.GetInstanceID(), y = b.GetInstanceID();
             return x < y ? (x, y) : (y, x);
         }
-
-        private static List<Collider> s_all() => Collider.s_all;
     }
 }
