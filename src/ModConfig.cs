@@ -176,8 +176,9 @@ namespace RealisticSmokeRework
                         // Keys read before the first header land under the section "". No old key
                         // uses that, so they are never looked up.
                         current = t.Substring(1, t.Length - 2);
-                        // One old section name anywhere marks the whole file as old. A file that
-                        // only has the new numbered sections is left alone.
+                        // One old section name anywhere marks the whole file as old, unless it
+                        // also has the new numbered sections. A file that only has those is left
+                        // alone.
                         if (Array.IndexOf(OldSections, current) >= 0) old = true;
                     }
                     else
@@ -190,7 +191,9 @@ namespace RealisticSmokeRework
                     }
                 }
 
-                if (!old) return;
+                // The loader writes back the old sections, which nothing binds, so a file that
+                // also has the new layout was carried over before and is not carried again.
+                if (!old || sections.ContainsKey(SGeneral + "\nEnabled")) return;
 
                 // The backup is made only once. A later run that still finds old sections keeps
                 // the first copy rather than overwriting it.
@@ -510,7 +513,8 @@ namespace RealisticSmokeRework
             // Written once.
             config.SaveOnConfigSet = wasSaving;
             // One save writes the new layout with its sections, which the old sections do not
-            // match. After this the file is no longer detected as old.
+            // match. After this the file is no longer carried over, even with the old sections
+            // still in it.
             config.Save();
             if (_carried > 0) Plugin.Log.LogInfo("Carried over " + _carried + " saved settings from the old config. Please check them in the new layout.");
             // Dropped after binding so later lookups find nothing and the parsed file is not kept

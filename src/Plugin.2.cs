@@ -225,12 +225,12 @@ namespace RealisticSmokeRework
             MenuScene scene = UnityEngine.Object.FindFirstObjectByType<MenuScene>();
             float drag = ModConfig.WindDriftSpeed.Value; // 0 = wind fully off
             ParticleSystem.ForceOverLifetimeModule forLife = parent.forceOverLifetime;
-            // Curve mode is ruled out because AddForce and Spread read only the constant fields.
-            // The same check also gates the rise spread below.
+            // Both curve modes are ruled out because AddForce and Spread read only the constant
+            // fields. The same check also gates the rise spread below.
             bool canWind = forLife.enabled
-                && forLife.x.mode != ParticleSystemCurveMode.Curve
-                && forLife.y.mode != ParticleSystemCurveMode.Curve
-                && forLife.z.mode != ParticleSystemCurveMode.Curve;
+                && forLife.x.mode is ParticleSystemCurveMode.Constant or ParticleSystemCurveMode.TwoConstants
+                && forLife.y.mode is ParticleSystemCurveMode.Constant or ParticleSystemCurveMode.TwoConstants
+                && forLife.z.mode is ParticleSystemCurveMode.Constant or ParticleSystemCurveMode.TwoConstants;
             if (canWind && scene != null && drag > 0f)
             {
                 Vector3 toward = scene.m_windDir; // flat direction the wind blows

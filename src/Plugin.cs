@@ -277,7 +277,7 @@ internal static class ModConfig
                 {
                     section = line.Substring(1, line.Length - 2);
                     // One older section name anywhere in the file is enough to treat the whole
-                    // file as the older layout.
+                    // file as the older layout, unless it also holds the new one (see below).
                     if (Array.IndexOf(OldSections, section) >= 0) oldLayout = true;
                     continue;
                 }
@@ -291,8 +291,10 @@ internal static class ModConfig
                 if (split > 0) read[section + "\n" + line.Substring(0, split).Trim()] = line.Substring(split + 1).Trim();
             }
 
-            // A file with only new-layout sections needs no migration and gets no backup.
-            if (!oldLayout) return;
+            // A file with only new-layout sections needs no migration and gets no backup. One that
+            // holds both was migrated before: the loader writes back the older sections, which
+            // nothing binds, so carrying them again would undo the player's later changes.
+            if (!oldLayout || read.ContainsKey(SGeneral + "\nEnabled")) return;
 
             string backup = path + ".pre-0.4.bak";
             // An existing backup is never overwritten, so it keeps the copy taken before the first
@@ -339,13 +341,14 @@ internal static class ModConfig
             }
 
             // These section and key strings must match the saved file exactly. None of them is
-            // bound by any Add call.
+            // bound by any Add call, so the loader writes them back. Refuel flare time came with
+            // the merge, so a file that holds it was converted before.
             bool folds = read.ContainsKey("3 Flames\nRefuel flare hold")
                 || read.ContainsKey("3 Flames\nRefuel flare fade")
                 || read.ContainsKey("4 Flames wind and rain\nWind flame shrink")
                 || read.ContainsKey("7 Smoke wind and weather\nFreezing cap height")
                 || read.ContainsKey("3 Flames\nFlame height curve");
-            if (!folds) return;
+            if (!folds || read.ContainsKey(SFlames + "\nRefuel flare time")) return;
 
             // Uses a different backup name from PrepareMigration, so a file that goes through both
             // steps keeps both copies.

@@ -57,6 +57,11 @@ public class StartTests
         Assert.Matches(@"\[3 Flames\][^\[]*\nLow fuel flame height = 0.3\n", game.Config);
         Assert.DoesNotContain("[Smoke]", game.Config);
         Assert.Contains("Carried over 2 saved settings", game.Log);
+
+        // The real loader writes the old sections back; a later change in the new layout stays.
+        File.WriteAllText(game.ConfigPath, game.Config.Replace("\nRise speed = 2.5\n", "\nRise speed = 4\n") + old);
+        game.Restart();
+        Assert.Contains("\nRise speed = 4\n", game.Config);
     }
 
     [Fact]
@@ -69,6 +74,12 @@ public class StartTests
         Assert.Contains("Wind flame shrink amount = 0\n", game.Config);
         Assert.Contains("Cold cap height = 30\n", game.Config);
         Assert.DoesNotContain("Refuel flare hold", game.Config);
+
+        // The real loader writes the merged keys back; a later change to the new setting stays.
+        File.WriteAllText(game.ConfigPath, game.Config.Replace("Refuel flare time = 4.5", "Refuel flare time = 9") +
+                                           "[3 Flames]\nRefuel flare hold = 3\n");
+        game.Restart();
+        Assert.Contains("Refuel flare time = 9\n", game.Config);
     }
 
     [Fact]
