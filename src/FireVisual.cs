@@ -425,7 +425,7 @@ namespace RealisticSmokeRework
                 // A lower flame is smaller and lets off less light.
                 if (Blown)
                 {
-                    target *= 0.25f;
+                    target *= BlownSize;
                     targetLight *= BlownLight;
                 }
                 else if (WindLevel > 0f)
@@ -434,7 +434,7 @@ namespace RealisticSmokeRework
                     float shrink = WindLevel * Mathf.Clamp01(ModConfig.WindFlameShrink.Value);
                     // Example: WindLevel 0.5 with WindFlameShrink 1 scales size by 0.625 and light
                     // by 0.76.
-                    target *= Mathf.Lerp(1f, 0.25f, shrink);
+                    target *= Mathf.Lerp(1f, BlownSize, shrink);
                     targetLight *= Mathf.Lerp(1f, BlownLight, shrink * 0.6f);
                 }
 
