@@ -225,7 +225,7 @@ namespace RealisticSmokeRework
             _size = Mathf.MoveTowards(_size, _targetSize, step);
             _lightBase = Mathf.MoveTowards(_lightBase, _targetLight, step);
             // Flicker eases at 1 per second, faster than size and light.
-            _flicker = Mathf.MoveTowards(_flicker, _targetFlicker, Time.deltaTime * 1f);
+            _flicker = Mathf.MoveTowards(_flicker, _targetFlicker, Time.deltaTime);
 
             // Example: RefuelFlare 0.5 at the top of the envelope makes effSize 1.5 times the
             // eased size.
@@ -609,7 +609,7 @@ namespace RealisticSmokeRework
             // The name check runs once, and its result is cached in _sealed.
             if (_sealed == 0)
             {
-                string pn = base.name;
+                string pn = name;
                 bool seal = pn.IndexOf("jackoturnip", StringComparison.OrdinalIgnoreCase) >= 0
                          || pn.IndexOf("snowlantern", StringComparison.OrdinalIgnoreCase) >= 0;
                 _sealed = seal ? 1 : 2;
@@ -620,9 +620,9 @@ namespace RealisticSmokeRework
 
             // Wind matters when either the blowout or the wind shrink is on.
             bool blowout = ModConfig.BlowoutMode.Value != "Off" || ModConfig.WindFlameShrink.Value > 0f;
-            bool keepWet = ModConfig.RainFlameShrink.Value;
+            bool rainShrink = ModConfig.RainFlameShrink.Value;
 
-            if (!blowout && !keepWet) { _wet = 0f; return false; }
+            if (!blowout && !rainShrink) { _wet = 0f; return false; }
             // A fire that is not burning has nothing to react.
             if (_nview == null || !_nview.IsValid() || !_fp.IsBurning()) { _wet = 0f; return false; }
             EnvMan env = EnvMan.instance;
@@ -642,24 +642,24 @@ namespace RealisticSmokeRework
             // The shrink starts at the configured wind, always below the blowout.
             float wShrink = Mathf.Min(ModConfig.WindFlameStart.Value, wEff - BlownHysteresis);
 
-            bool wShrinking = keepWet && EnvMan.IsWet();
+            bool soaking = rainShrink && EnvMan.IsWet();
             bool blowingOut = blowout && wind >= wShrink;
 
-            if (!blowingOut && !wShrinking) { DryOff(dt); return false; }
+            if (!blowingOut && !soaking) { DryOff(dt); return false; }
 
             // Updates _underRoof and _cover, which the next steps read.
             RefreshCover();
 
             // Rain soaks a flame in the open; a weak flame soaks through
             // faster, and the wind drives the rain in.
-            if (wShrinking && !_underRoof)
+            if (soaking && !_underRoof)
             {
                 float secs = Mathf.Max(20f, ModConfig.RainDwindleTime.Value);
-                float near = Mathf.Lerp(2.5f, 1f, lvl);
+                float weakBoost = Mathf.Lerp(2.5f, 1f, lvl);
                 float gust = 1f + Mathf.Clamp01(wind);
                 // Example: RainDwindleTime 60, lvl 0 and wind 0.5 add 2/60 × 2.5 × 1.5, which is
                 // 0.125, per 2-second evaluation.
-                _wet = Mathf.Min(1f, _wet + dt / secs * near * gust);
+                _wet = Mathf.Min(1f, _wet + dt / secs * weakBoost * gust);
             }
             else DryOff(dt);
 
