@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;
-using BepInEx;
-using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
 
@@ -186,7 +184,7 @@ namespace RealisticSmokeRework
 
             // The smoke is a particle system named "smoke..." two levels below the
             // MenuFire object.
-            ParticleSystem parent = null;
+            ParticleSystem smoke = null;
             foreach (ParticleSystem s in UnityEngine.Object.FindObjectsByType<ParticleSystem>(
                 FindObjectsSortMode.None))
             {
@@ -196,18 +194,18 @@ namespace RealisticSmokeRework
                     && s.transform.parent.parent != null
                     && s.transform.parent.parent.name == "MenuFire")
                 {
-                    parent = s;
+                    smoke = s;
                     break;
                 }
             }
-            if (parent == null)
+            if (smoke == null)
             {
                 Plugin.Log.LogInfo("[menu] main menu fire smoke not found, nothing changed.");
                 return;
             }
 
-            ParticleSystem.MainModule main = parent.main;
-            ParticleSystem.EmissionModule emission = parent.emission;
+            ParticleSystem.MainModule main = smoke.main;
+            ParticleSystem.EmissionModule emission = smoke.emission;
 
             // Max(0.1) keeps the lifetime positive for zero or negative settings.
             main.startLifetimeMultiplier *=
@@ -220,18 +218,18 @@ namespace RealisticSmokeRework
             }
             Plugin.Log.LogInfo(string.Format(
                 "[menu] menu fire smoke '{0}': lifetime now {1:F1}, rate now {2:F1}",
-                parent.name, main.startLifetimeMultiplier, emission.rateOverTime.constant));
+                smoke.name, main.startLifetimeMultiplier, emission.rateOverTime.constant));
 
             MenuScene scene = UnityEngine.Object.FindFirstObjectByType<MenuScene>();
-            float drag = ModConfig.WindDriftSpeed.Value; // 0 = wind fully off
-            ParticleSystem.ForceOverLifetimeModule forLife = parent.forceOverLifetime;
+            float drift = ModConfig.WindDriftSpeed.Value; // 0 = wind fully off
+            ParticleSystem.ForceOverLifetimeModule forLife = smoke.forceOverLifetime;
             // Both curve modes are ruled out because AddForce and Spread read only the constant
             // fields. The same check also gates the rise spread below.
             bool canWind = forLife.enabled
                 && forLife.x.mode is ParticleSystemCurveMode.Constant or ParticleSystemCurveMode.TwoConstants
                 && forLife.y.mode is ParticleSystemCurveMode.Constant or ParticleSystemCurveMode.TwoConstants
                 && forLife.z.mode is ParticleSystemCurveMode.Constant or ParticleSystemCurveMode.TwoConstants;
-            if (canWind && scene != null && drag > 0f)
+            if (canWind && scene != null && drift > 0f)
             {
                 Vector3 toward = scene.m_windDir; // flat direction the wind blows
                 toward.y = 0f;
@@ -246,7 +244,7 @@ namespace RealisticSmokeRework
                     if (cam == null && Camera.allCamerasCount > 0) cam = Camera.allCameras[0];
                     if (cam != null)
                     {
-                        Vector3 viewer = cam.transform.position - parent.transform.position;
+                        Vector3 viewer = cam.transform.position - smoke.transform.position;
                         viewer.y = 0f;
                         if (viewer.sqrMagnitude > 1e-6f)
                         {
@@ -262,9 +260,9 @@ namespace RealisticSmokeRework
                                 along));
                         }
                     }
-                    // Wind force scales with the wind intensity and `drag`, damped by the
+                    // Wind force scales with the wind intensity and `drift`, damped by the
                     // lifetime multiplier so longer-lived puffs don't drift too far.
-                    float windAcc = scene.m_windIntensity * drag
+                    float windAcc = scene.m_windIntensity * drift
                         / Mathf.Max(1f, main.startLifetimeMultiplier);
                     forLife.x = AddForce(forLife.x, toward.x * windAcc);
                     forLife.z = AddForce(forLife.z, toward.z * windAcc);
@@ -287,20 +285,18 @@ namespace RealisticSmokeRework
             {
                 // The base rate handed over already includes the spawn-rate multiplier set above.
                 if (emission.rateOverTime.mode == ParticleSystemCurveMode.Constant)
-                    parent.gameObject.AddComponent<MenuFireModulator>()
-                        .Init(parent, emission.rateOverTime.constant, varyDegree);
+                    smoke.gameObject.AddComponent<MenuFireModulator>()
+                        .Init(smoke, emission.rateOverTime.constant, varyDegree);
             }
 
             // From here on, values are only logged; nothing is changed.
-            ParticleSystem.VelocityOverLifetimeModule vel = parent.velocityOverLifetime;
-            ParticleSystem.ForceOverLifetimeModule force = parent.forceOverLifetime;
-            ParticleSystem.SizeOverLifetimeModule size = parent.sizeOverLifetime;
-            ParticleSystem.NoiseModule noise = parent.noise;
-            ParticleSystem.LimitVelocityOverLifetimeModule limit = parent.limitVelocityOverLifetime;
-            ParticleSystem.ShapeModule shape = parent.shape;
-            MenuScene d = UnityEngine.Object.FindFirstObjectByType<MenuScene>();
-            if (d != null)
-                Plugin.Log.LogInfo($"[menu] menu wind: dir={d.m_windDir} intensity={d.m_windIntensity:F2}");
+            ParticleSystem.VelocityOverLifetimeModule vel = smoke.velocityOverLifetime;
+            ParticleSystem.SizeOverLifetimeModule size = smoke.sizeOverLifetime;
+            ParticleSystem.NoiseModule noise = smoke.noise;
+            ParticleSystem.LimitVelocityOverLifetimeModule limit = smoke.limitVelocityOverLifetime;
+            ParticleSystem.ShapeModule shape = smoke.shape;
+            if (scene != null)
+                Plugin.Log.LogInfo($"[menu] menu wind: dir={scene.m_windDir} intensity={scene.m_windIntensity:F2}");
 
             Plugin.Log.LogInfo(string.Format(
                 "[menu] main: startSize mode={0} startSpeed mode={1} simSpeed={2} loop={3} "
@@ -316,10 +312,10 @@ namespace RealisticSmokeRework
                 vel.z.mode, vel.z.constantMax, vel.z.curveMultiplier));
             Plugin.Log.LogInfo(string.Format(
                 "[menu] forceOverLifetime: enabled={0} space={1} x={2}/{3:F2} y={4}/{5:F2} z={6}/{7:F2}",
-                force.enabled, force.space,
-                force.x.mode, force.x.constantMax,
-                force.y.mode, force.y.constantMax,
-                force.z.mode, force.z.constantMax));
+                forLife.enabled, forLife.space,
+                forLife.x.mode, forLife.x.constantMax,
+                forLife.y.mode, forLife.y.constantMax,
+                forLife.z.mode, forLife.z.constantMax));
             Plugin.Log.LogInfo(string.Format(
                 "[menu] sizeOverLifetime: enabled={0} mode={1} multiplier={2:F2}",
                 size.enabled, size.size.mode, size.size.curveMultiplier));
@@ -329,7 +325,7 @@ namespace RealisticSmokeRework
                 + "colorOverLifetime={7} rotationOverLifetime={8}",
                 noise.enabled, noise.strength.constantMax, noise.frequency, limit.enabled,
                 shape.enabled, shape.shapeType, shape.radius,
-                parent.colorOverLifetime.enabled, parent.rotationOverLifetime.enabled));
+                smoke.colorOverLifetime.enabled, smoke.rotationOverLifetime.enabled));
         }
     }
 
