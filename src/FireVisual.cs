@@ -305,7 +305,7 @@ namespace RealisticSmokeRework
                     bool flicker = flickerLights.Contains(light);
                     _lights.Add(new LightInfo
                     {
-                        L = light,
+                        Light = light,
                         Range = light.range,
                         Intensity = light.intensity,
                         Flicker = flicker
@@ -713,14 +713,14 @@ namespace RealisticSmokeRework
 
             foreach (LightInfo info in _lights)
             {
-                if (info.L == null) continue;
+                if (info.Light == null) continue;
 
                 // Flicker lights get their intensity from the LightFlicker patch instead.
                 if (!info.Flicker)
                 {
                     // Always scaled from the captured original, so repeated writes do not
                     // compound.
-                    info.L.intensity = info.Intensity * LightOut;
+                    info.Light.intensity = info.Intensity * LightOut;
                 }
             }
         }
@@ -744,7 +744,7 @@ namespace RealisticSmokeRework
 
         private class LightInfo
         {
-            public Light L;
+            public Light Light;
             public float Range;
             public float Intensity;
             public bool Flicker;

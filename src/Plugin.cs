@@ -313,7 +313,7 @@ internal static class ModConfig
         }
     }
 
-    // 0.5.1 merge waves: settings folded into a neighbour write an automatic backup first and turn
+    // 0.5.1 merge: settings folded into a neighbour write an automatic backup first and turn
     // their values into the new setting.
     private static Dictionary<string, string>? _fold;
 

@@ -585,7 +585,7 @@ namespace RealisticSmokeRework
                           && (pos - st.SqueezeLastPos).magnitude < StuckDistance;
                 st.SqueezeLastPos = pos;
                 st.HasSqueezeLastPos = true;
-                SqueezeCheck(st, st.Cramped | stuck);
+                SqueezeCheck(st, st.Cramped || stuck);
 
                 if (!st.UpClear)
                 {
