@@ -22,8 +22,8 @@ namespace RealisticSmokeRework
     // that is blown or rained out has its renderers hidden.
     internal class FireVisual : MonoBehaviour
     {
-        private const float VanillaBlowoutWind = 0.8f;      // the full-flame blowout wind
-        private const float ExposedCover = 0.7f;            // under this, the flame counts as in the open
+        internal const float VanillaBlowoutWind = 0.8f;     // the full-flame blowout wind
+        internal const float ExposedCover = 0.7f;           // under this, the flame counts as in the open
         /// <summary>
         /// Lowers the blowout wind while the flame is blown, and also keeps the shrink start below
         /// the blowout wind.

@@ -60,7 +60,7 @@ internal static class Fireplace_CheckWet_FlamePatch
             float cov = fv.CachedCover(__instance);
 
             // Wet only stands while a storm is blowing on an exposed fire.
-            if (!(env != null && env.GetWindIntensity() >= 0.8f && cov < 0.7f))
+            if (!(env != null && env.GetWindIntensity() >= FireVisual.VanillaBlowoutWind && cov < FireVisual.ExposedCover))
                 ___m_wet = false;
         }
 
